@@ -203,7 +203,7 @@ namespace War3MapCheck
             if (!Ok) return -1;
             uint ha = Hash(name, 0), hb = Hash(name, 1), hc = Hash(name, 2);
             uint mask = _hashCount - 1;
-            uint idx = ha & mask, start = 1 + ha % (_hashCount - 1);
+            uint idx = ha & mask, start = 1;
             for (uint i = 0; i < _hashCount; i++)
             {
                 uint p = idx * 4;

@@ -110,7 +110,7 @@ namespace War3MapCheck
                         // 原版 profile 只在还没有名字时才入账
                         if (name.Length > 0 && ce.Name.Length == 0)
                         {
-                            ce.F["Name"] = WtsTable.Resolve(wts, name);
+                            ce.Name = WtsTable.Resolve(wts, name);
                         }
                         n++;
                     }
@@ -150,7 +150,7 @@ namespace War3MapCheck
                     ce.Parent = oldId;
                     if (name.Length > 0)
                     {
-                        ce.F["Name"] = WtsTable.Resolve(wts, name);
+                        ce.Name = WtsTable.Resolve(wts, name);
                     }
                     n++;
                 }
