@@ -338,7 +338,7 @@ namespace War3MapCheck
         // 用户对象或标准对象能查到名字时才补；查不到的保留原文。
         public string Annotate(string text)
         {
-            if (!Loaded || string.IsNullOrEmpty(text)) return text;
+            if ((!Loaded && StdCount == 0) || string.IsNullOrEmpty(text)) return text;
             StringBuilder sb = new StringBuilder(text.Length + 32);
             int i = 0;
             while (i < text.Length)
