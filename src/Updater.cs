@@ -162,14 +162,14 @@ namespace War3MapCheck
                 }
 
                 string me = AppDomain.CurrentDomain.BaseDirectory;
-                int n = CopyTree(Path.GetDirectoryName(exe) ?? x, me);
-                Console.WriteLine("   OK  覆盖 " + n + " 个文件到 " + me);
                 string cur = CurrentExePath();
                 if (cur.Length > 0 && File.Exists(cur))
                 {
                     try { File.Move(cur, cur + ".old"); Console.WriteLine("   OK  旧 exe 退役为 " + Path.GetFileName(cur) + ".old"); }
                     catch (Exception e) { Console.WriteLine("   警告 旧 exe 改名失败: " + e.Message); }
                 }
+                int n = CopyTree(Path.GetDirectoryName(exe) ?? x, me);
+                Console.WriteLine("   OK  覆盖 " + n + " 个文件到 " + me);
                 Console.WriteLine("== 更新自测 PASS（已写盘；自测模式不重启）==");
                 return 0;
             }
@@ -247,14 +247,13 @@ namespace War3MapCheck
                     Fail("更新包里没找到 .exe，已取消更新。");
                     return false;
                 }
-                int n = CopyTree(Path.GetDirectoryName(exe) ?? x, me);
-                Console.WriteLine("已写入 " + n + " 个文件。");
-
                 // 运行中的 exe Windows 允许改名：把自己退役成 .old（下次启动清掉）
                 string cur = CurrentExePath();
                 if (cur.Length > 0 && File.Exists(cur))
                     try { File.Move(cur, cur + ".old"); }
                     catch { /* 拿不到也没关系，覆盖步骤已经把同名文件换了 */ }
+                int n = CopyTree(Path.GetDirectoryName(exe) ?? x, me);
+                Console.WriteLine("已写入 " + n + " 个文件。");
 
                 Console.WriteLine("更新完成，正在重启…");
 
