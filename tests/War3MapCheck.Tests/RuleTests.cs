@@ -205,8 +205,8 @@ namespace War3MapCheck.Tests
             Assert.Contains("data-exid=\"0123abcd\"", html);
             Assert.Contains("data-kind=\"事件触发\"> 事件触发（2 条）", html.Replace(" checked", ""));
             Assert.True(html.IndexOf("data-kind=\"事件触发\"") < html.IndexOf("data-kind=\"周期计时\" checked"));   // 有命中的在前
-            Assert.Equal(1, Regex.Matches(html, "data-f=\"豁免\"").Count);
-            Assert.Equal(1, Regex.Matches(html, "data-cat=\"豁免\"").Count);
+            Assert.Single(Regex.Matches(html, "data-f=\"豁免\""));
+            Assert.Single(Regex.Matches(html, "data-cat=\"豁免\""));
             Assert.Contains("window.__EXAPI={url:\"http://127.0.0.1:1/api/exempt\",s:3}", html);
         }
     }
