@@ -25,22 +25,20 @@ namespace War3MapCheck
             catch { return d; }
             int id = -1;
             bool inBody = false;
-            StringBuilder sb = new StringBuilder();
-            foreach (string raw in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'))
+            List<string> body = new List<string>();
+            foreach (string line in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'))
             {
-                string line = raw.TrimStart('\uFEFF');
                 if (inBody)
                 {
-                    if (line.Trim() == "}") { d[id] = sb.ToString(); inBody = false; id = -1; continue; }
-                    if (sb.Length > 0) sb.Append('\n');
-                    sb.Append(line);
+                    if (line.Trim() == "}") { d[id] = string.Join("\n", body.ToArray()); inBody = false; id = -1; }
+                    else body.Add(line);
                     continue;
                 }
                 string t = line.Trim();
                 if (t.StartsWith("//")) continue;
                 Match m = RX_HEAD.Match(t);
                 if (m.Success) { int.TryParse(m.Groups[1].Value, out id); continue; }
-                if (t == "{" && id >= 0) { inBody = true; sb.Length = 0; }
+                if (t == "{" && id >= 0) { inBody = true; body.Clear(); }
             }
             return d;
         }

@@ -84,6 +84,32 @@ namespace War3MapCheck.Tests
         }
 
         [Fact]
+        public void CrossFilter_DowngradesLeakOfSelfClosingTriggerAndTrimsRate()
+        {
+            string dir = H.TempDir(), wtg = Path.Combine(dir, "war3map.wtg");
+            File.WriteAllBytes(wtg, H.Wtg(new H.Trig { Name = "开局", Roots = new[] {
+                H.Ev("TriggerRegisterTimerEventPeriodic", "1.00"), H.Act("DisableTrigger", H.Call("GetTriggeringTrigger")) } }));
+            Model m = H.Parse(
+                "// Trigger: 开局\n" +
+                "function Trig_Start_Actions takes nothing returns nothing\n    local location p = Location(0., 0.)\n    call DisableTrigger(GetTriggeringTrigger())\nendfunction\n" +
+                "function InitTrig_Start takes nothing returns nothing\n    set gg_trg_Start = CreateTrigger()\n" +
+                "    call TriggerRegisterTimerEventPeriodic(gg_trg_Start, 1.00)\n    call TriggerAddAction(gg_trg_Start, function Trig_Start_Actions)\nendfunction\n");
+            m.Wtg = WtgLoader.Load(wtg);
+            Assert.True(m.Wtg.Ok, m.Wtg.Error);
+            m.Bridge = TriggerBridge.Build(m.L, m.Wtg);
+            var F = new List<Finding>();
+            Analyzer.Run(m, F);
+            Finding f = F.Find(x => x.Title == "坐标点创建 1 处 / 清理 0 处");
+            Assert.Equal("中危", f.Severity);
+            Assert.Contains("预计增长约 60 个/分钟", f.Advice);
+            TriggerRules.Run(m, F);
+            TriggerRules.CrossFilter(m, F);
+            Assert.Equal("提示", f.Severity);
+            Assert.Equal(0, f.Rate);
+            Assert.Equal("创建的坐标点用完后调用 RemoveLocation 释放（触发器只跑一次，不会累积）", f.Advice);
+        }
+
+        [Fact]
         public void UnknownEcaName_FailsWtgButJAnalysisGoesOn()
         {
             string dir = H.TempDir(), outDir = Path.Combine(dir, "out");
