@@ -134,14 +134,12 @@ namespace War3MapCheck
                 LineRule(m, F, f, RX.DivZero.IsMatch, "除数是常数 0",
                     "除以 0 会让线程直接崩掉（后面的代码不再执行），检查这里的除数。");
                 Desync(m, F, f);
+                var missing = new HashSet<string>(StringComparer.Ordinal);
                 foreach (string b in f.Body)
                     foreach (Match mt in RX.ExecFuncStr.Matches(b))
                     {
                         string nm = mt.Groups[1].Value;
-                        if (m.ByName.ContainsKey(nm)) continue;
-                        bool dup = false;
-                        foreach (Finding g in F) if (g.FuncName == f.Name && g.Title == "ExecuteFunc 找不到函数 " + nm) dup = true;
-                        if (dup) continue;
+                        if (m.ByName.ContainsKey(nm) || !missing.Add(nm)) continue;
                         Finding x = Make(m, f, "崩图", "高危", "ExecuteFunc 找不到函数 " + nm, delegate(string b2) { return b2.IndexOf("\"" + nm + "\"", StringComparison.Ordinal) >= 0 && RX.ExecFuncStr.IsMatch(b2); });
                         x.Advice = "ExecuteFunc 执行不存在的函数会直接让游戏崩溃（致命错误）。改成脚本里真实存在的函数名。";
                         F.Add(x);
