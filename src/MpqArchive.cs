@@ -346,7 +346,7 @@ namespace War3MapCheck
         {
             var w = BytesToWords(b);
             Decrypt(w, key);
-            var o = new byte[w.Length * 4];
+            var o = (byte[])b.Clone();     // 不满 4 字节的尾巴没加密，原样留着
             for (int i = 0; i < w.Length; i++) BitConverter.GetBytes(w[i]).CopyTo(o, i * 4);
             return o;
         }

@@ -178,8 +178,18 @@ namespace War3MapCheck.Tests
                 seed = plain + seed + (seed << 5) + 3;
             }
         }
+        // 按字节加密：整 4 字节的部分逐字加密，末尾不满 4 字节的原样留着（MPQ 就是这样存的）
+        static byte[] EncryptBytes(byte[] b, uint key)
+        {
+            var w = new uint[b.Length / 4];
+            Buffer.BlockCopy(b, 0, w, 0, w.Length * 4);
+            Encrypt(w, key);
+            var o = (byte[])b.Clone();
+            Buffer.BlockCopy(w, 0, o, 0, w.Length * 4);
+            return o;
+        }
 
-        public static byte[] Mpq(Dictionary<string, byte[]> files, int hashCount = 16, bool encryptTables = false, bool zlib = false)
+        public static byte[] Mpq(Dictionary<string, byte[]> files, int hashCount = 16, bool encrypt = false, bool zlib = false)
         {
             var body = new MemoryStream();
             var blocks = new List<uint[]>();
@@ -187,8 +197,9 @@ namespace War3MapCheck.Tests
             for (int i = 0; i < hash.Length; i++) hash[i] = 0xFFFFFFFF;
             foreach (var kv in files)
             {
-                byte[] data = zlib ? Sectors(kv.Value) : kv.Value;
-                blocks.Add(new uint[] { (uint)(32 + body.Length), (uint)data.Length, (uint)kv.Value.Length, 0x80000000u | (zlib ? 0x200u : 0u) });
+                uint key = MpqArchive.Hash(kv.Key, 3);                  // encrypt：哈希表、块表和文件都加密
+                byte[] data = zlib ? Sectors(kv.Value, encrypt, key) : encrypt ? EncryptBytes(kv.Value, key) : kv.Value;
+                blocks.Add(new uint[] { (uint)(32 + body.Length), (uint)data.Length, (uint)kv.Value.Length, 0x80000000u | (zlib ? 0x200u : 0u) | (encrypt ? 0x10000u : 0u) });
                 body.Write(data, 0, data.Length);
                 uint idx = MpqArchive.Hash(kv.Key, 0) & (uint)(hashCount - 1);
                 while (hash[idx * 4 + 3] != 0xFFFFFFFF) idx = (idx + 1) & (uint)(hashCount - 1);
@@ -197,7 +208,7 @@ namespace War3MapCheck.Tests
             }
             var block = new uint[blocks.Count * 4];
             for (int i = 0; i < blocks.Count; i++) blocks[i].CopyTo(block, i * 4);
-            if (encryptTables) { Encrypt(hash, MpqArchive.Hash("(hash table)", 3)); Encrypt(block, MpqArchive.Hash("(block table)", 3)); }
+            if (encrypt) { Encrypt(hash, MpqArchive.Hash("(hash table)", 3)); Encrypt(block, MpqArchive.Hash("(block table)", 3)); }
             uint hashPos = (uint)(32 + body.Length), blockPos = hashPos + (uint)hash.Length * 4;
             var w = new BinaryWriter(new MemoryStream());
             w.Write(Encoding.ASCII.GetBytes("MPQ\x1A")); w.Write(32); w.Write(blockPos + (uint)block.Length * 4);
@@ -208,8 +219,8 @@ namespace War3MapCheck.Tests
             return ((MemoryStream)w.BaseStream).ToArray();
         }
 
-        // 扇区包：偏移表 + 每个 4096 字节扇区各自 zlib（掩码 0x02）
-        static byte[] Sectors(byte[] data)
+        // 扇区包：偏移表 + 每个 4096 字节扇区各自 zlib（掩码 0x02）；加密时偏移表用 key-1、第 i 扇区用 key+i
+        static byte[] Sectors(byte[] data, bool encrypt, uint key)
         {
             int n = (data.Length + 4095) / 4096;
             var secs = new List<byte[]>();
@@ -219,12 +230,14 @@ namespace War3MapCheck.Tests
                 ms.WriteByte(2); ms.WriteByte(0x78); ms.WriteByte(0x9C);
                 using (var ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, i * 4096, Math.Min(4096, data.Length - i * 4096));
                 ms.Write(new byte[4], 0, 4);                      // adler32 位置（读取方不校验）
-                secs.Add(ms.ToArray());
+                secs.Add(encrypt ? EncryptBytes(ms.ToArray(), key + (uint)i) : ms.ToArray());
             }
             var o = new BinaryWriter(new MemoryStream());
-            uint off = (uint)(n + 1) * 4;
-            foreach (byte[] s in secs) { o.Write(off); off += (uint)s.Length; }
-            o.Write(off);
+            var offs = new uint[n + 1];
+            offs[0] = (uint)(n + 1) * 4;
+            for (int i = 0; i < n; i++) offs[i + 1] = offs[i] + (uint)secs[i].Length;
+            if (encrypt) Encrypt(offs, key - 1);
+            foreach (uint u in offs) o.Write(u);
             foreach (byte[] s in secs) o.Write(s);
             return ((MemoryStream)o.BaseStream).ToArray();
         }

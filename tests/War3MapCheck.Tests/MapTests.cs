@@ -121,15 +121,20 @@ namespace War3MapCheck.Tests
             Assert.Contains("[中危][泄露] 坐标点创建 1 处 / 清理 0 处  | 触发器: B", o);
         }
 
-        internal static string WriteMap(string dir, bool encrypt, bool zlib)
+        static Dictionary<string, byte[]> MapFiles()
         {
             var files = new Dictionary<string, byte[]>();
             files["war3map.j"] = Encoding.UTF8.GetBytes(WeScript);
             files["war3map.wtg"] = PairWtg();
             files["war3map.wts"] = Encoding.UTF8.GetBytes("STRING 1\n// 单位名\n{\n火焰步兵\n}\n\nSTRING 2\n{\n第一行\n第二行\n}\n");
             files["war3map.w3u"] = H.W3u(new[] { "h000", "hfoo", "TRIGSTR_001" }, new[] { "h001", "h000", null }, new[] { "h002", "hpea", null });
+            return files;
+        }
+
+        internal static string WriteMap(string dir, bool encrypt, bool zlib)
+        {
             string p = Path.Combine(dir, "测试图.w3x");
-            File.WriteAllBytes(p, H.Mpq(files, 16, encrypt, zlib));
+            File.WriteAllBytes(p, H.Mpq(MapFiles(), 16, encrypt, zlib));
             return p;
         }
 
@@ -151,15 +156,14 @@ namespace War3MapCheck.Tests
         }
 
         [Fact]
-        public void MapPackage_EncryptedTablesAndZlibSectors()
+        public void MapPackage_EncryptedTablesFilesAndZlibSectors()
         {
             string map = WriteMap(H.TempDir(), true, true);
             using (MpqArchive mpq = MpqArchive.Open(map))
             {
                 Assert.True(mpq.HashEncrypted && mpq.BlockEncrypted);
                 string err;
-                Assert.Equal(WeScript, Encoding.UTF8.GetString(mpq.Read("war3map.j", out err)));
-                Assert.Equal(PairWtg(), mpq.Read("war3map.wtg", out err));
+                foreach (var kv in MapFiles()) Assert.Equal(kv.Value, mpq.Read(kv.Key, out err));   // 加密扇区长度不是 4 的倍数，尾巴也要原样读回
                 Assert.NotNull(mpq.Read("War3Map.W3U", out err));           // 名字不分大小写
                 Assert.Null(mpq.Read("war3map.w3a", out err));
             }
