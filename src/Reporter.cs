@@ -180,7 +180,8 @@ namespace War3MapCheck
             if (f.Line > 0) sb.Append("　行：").Append(f.Line);
             if (f.Events.Length > 0) sb.Append("　事件：").Append(E(f.Events));
             sb.Append("</div>");
-            if (f.Evidence.Length > 0) sb.Append("<pre>").Append(E(Ann(m, f.Evidence))).Append("</pre>");
+            // J 侧结论（有函数名）的证据是脚本原文，补一次名字；TriggerRules / 热点榜写的证据已带名字，原样显示
+            if (f.Evidence.Length > 0) sb.Append("<pre>").Append(E(f.FuncName.Length > 0 ? Ann(m, f.Evidence) : f.Evidence)).Append("</pre>");
             if (f.Advice.Length > 0) sb.Append("<div class=\"adv\">建议：").Append(E(f.Advice)).Append("</div>");
         }
 

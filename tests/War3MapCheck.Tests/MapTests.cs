@@ -54,6 +54,7 @@ namespace War3MapCheck.Tests
                 Name = name,
                 Roots = new[] {
                     H.Ev("TriggerRegisterAnyUnitEventBJ", "EVENT_PLAYER_UNIT_DEATH"),
+                    H.Act("CreateItemLoc", "phea", "udg_Point"),
                     H.Act("YDWEExecuteTriggerMultiple", "gg_trg_" + target, "tirggerexecute_notcondition")
                         .In(0, H.Act("YDWESetAnyTypeLocalVariable", "integer", "n", "1")),
                 }
@@ -74,7 +75,7 @@ namespace War3MapCheck.Tests
             File.WriteAllBytes(Path.Combine(dir, "war3map.wtg"), PairWtg());
             string o;
             Assert.Equal(0, H.Run(out o, Path.Combine(dir, "war3map.j"), "--noopen", "--nopause", "--out", outDir));
-            Assert.Contains("触发器(编辑器): 3 个（分类 1，变量 1，动作节点 8）", o);
+            Assert.Contains("触发器(编辑器): 3 个（分类 1，变量 1，动作节点 10）", o);
             Assert.Contains("触发器桥接: J 侧 2 个触发器块，与编辑器对上 2 / 3", o);
             string html = H.OnlyReport(outDir);
             Assert.Contains("单一路径循环调用（2 环节）：A → B → A", html);
@@ -152,6 +153,8 @@ namespace War3MapCheck.Tests
             Assert.Contains("触发器桥接: J 侧 2 个触发器块，与编辑器对上 2 / 3", o);
             string html = H.OnlyReport(outDir);
             Assert.Contains("h000「火焰步兵」", html);
+            Assert.Contains("phea「治疗药水」", html);
+            Assert.DoesNotContain("「治疗药水」「治疗药水」", html);      // 编辑器触发器的证据已带名字，报告不再补一遍
             Assert.Contains("地图包（.w3x/.w3m）", html);
         }
 
