@@ -136,7 +136,7 @@ namespace War3MapCheck
                 if (!r.TryGetValue(k, out v)) continue;
                 any = true;
                 string have = k == "函数" ? f.FuncName : k == "触发器" ? f.TriggerKey : k == "分类" ? f.Category : f.Title;
-                if (have != v) return false;
+                if (Clean(have) != v) return false;       // 写进档案的值经过 Clean，比的时候也一样
             }
             return any;
         }

@@ -143,7 +143,10 @@ namespace War3MapCheck
                     Console.WriteLine("   OK  SHA256 一致");
                 }
                 else
-                    Console.WriteLine("   (清单未给 sha256，跳过校验)");
+                {
+                    Console.WriteLine("FAIL 清单未给 sha256（正式流程会拒绝更新）");
+                    return 1;
+                }
 
                 string x = Path.Combine(tmp, "x");
                 ZipFile.ExtractToDirectory(zip, x);
@@ -165,8 +168,8 @@ namespace War3MapCheck
                 string cur = CurrentExePath();
                 if (cur.Length > 0 && File.Exists(cur))
                 {
-                    try { File.Move(cur, cur + ".old"); Console.WriteLine("   OK  旧 exe 退役为 " + Path.GetFileName(cur) + ".old"); }
-                    catch (Exception e) { Console.WriteLine("   警告 旧 exe 改名失败: " + e.Message); }
+                    try { File.Delete(cur + ".old"); File.Move(cur, cur + ".old"); Console.WriteLine("   OK  旧 exe 退役为 " + Path.GetFileName(cur) + ".old"); }
+                    catch (Exception e) { Console.WriteLine("FAIL 旧 exe 改名失败: " + e.Message); return 1; }
                 }
                 int n = CopyTree(Path.GetDirectoryName(exe) ?? x, me);
                 Console.WriteLine("   OK  覆盖 " + n + " 个文件到 " + me);
@@ -229,6 +232,11 @@ namespace War3MapCheck
                 Console.WriteLine("正在下载更新包…  " + info.Url);
                 DownloadOrFallback(info, zip);
 
+                if (info.Sha256.Length == 0)
+                {
+                    Fail("更新清单没给 sha256，无法校验更新包，已取消更新。");
+                    return false;
+                }
                 if (info.Sha256.Length > 0)
                 {
                     string got = Sha256OfFile(zip);
@@ -247,11 +255,11 @@ namespace War3MapCheck
                     Fail("更新包里没找到 .exe，已取消更新。");
                     return false;
                 }
-                // 运行中的 exe Windows 允许改名：把自己退役成 .old（下次启动清掉）
+                // 运行中的 exe Windows 允许改名（不许覆盖）：把自己退役成 .old（下次启动清掉；上次留下的先删）
                 string cur = CurrentExePath();
                 if (cur.Length > 0 && File.Exists(cur))
-                    try { File.Move(cur, cur + ".old"); }
-                    catch { /* 拿不到也没关系，覆盖步骤已经把同名文件换了 */ }
+                    try { File.Delete(cur + ".old"); File.Move(cur, cur + ".old"); }
+                    catch (Exception e) { Fail("旧版程序改不了名（" + e.Message + "），覆盖不了，已取消更新。"); return false; }
                 int n = CopyTree(Path.GetDirectoryName(exe) ?? x, me);
                 Console.WriteLine("已写入 " + n + " 个文件。");
 
@@ -422,7 +430,8 @@ namespace War3MapCheck
             {
                 if (s == "--检查更新" || s == "--check-update" || s == "--更新" || s == "--no-update" || s == "--不检查更新")
                     continue;
-                a.Add(s.IndexOf(' ') >= 0 ? "\"" + s + "\"" : s);
+                // 引号前和结尾的反斜杠要成对，引号本身转义，重启后才解析回原参数
+                a.Add(s.IndexOf(' ') >= 0 || s.IndexOf('"') >= 0 ? "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"" : s);
             }
             return String.Join(" ", a.ToArray());
         }

@@ -118,7 +118,7 @@ namespace War3MapCheck
             string method = first[0].ToUpperInvariant();
             string url = first[1];
             int contentLength = 0;
-            string host = "";
+            string host = "", origin = "";
             for (int i = 1; i < lines.Length; i++)
             {
                 int colon = lines[i].IndexOf(':');
@@ -127,12 +127,20 @@ namespace War3MapCheck
                 string hv = lines[i].Substring(colon + 1).Trim();
                 if (hk == "content-length") int.TryParse(hv, out contentLength);
                 else if (hk == "host") host = hv;
+                else if (hk == "origin") origin = hv;
             }
             // 只认 127.0.0.1 / localhost 的 Host 头。
             if (!host.StartsWith("127.0.0.1:", StringComparison.Ordinal) &&
                 !host.StartsWith("localhost:", StringComparison.OrdinalIgnoreCase))
             {
                 SendText(c, "403 Forbidden", "text/plain; charset=utf-8", "本服务只对 127.0.0.1 提供");
+                return;
+            }
+            // 浏览器里别的网页也能向本机端口发 POST，但会带上它自己的 Origin：改档案只认本服务自己的报告页
+            if (method == "POST" && origin.Length > 0 && origin != "http://127.0.0.1:" + Port &&
+                !origin.Equals("http://localhost:" + Port, StringComparison.OrdinalIgnoreCase))
+            {
+                SendText(c, "403 Forbidden", "text/plain; charset=utf-8", "只接受本服务报告页发来的修改");
                 return;
             }
             // url 可能带 query string，路由只匹配路径部分

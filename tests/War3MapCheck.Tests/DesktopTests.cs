@@ -31,6 +31,7 @@ namespace War3MapCheck.Tests
             files["/pkg.zip"] = zip;
             foreach (var m in new[] { new[] { "new", "99.0.0", sha }, new[] { "bad", "99.0.0", new string('0', 64) }, new[] { "old", "0.0.1", sha } })
                 files["/" + m[0] + ".json"] = Encoding.UTF8.GetBytes("{\"version\":\"" + m[1] + "\",\"url\":\"" + root + "pkg.zip\",\"sha256\":\"" + m[2] + "\",\"notes\":\"测试\",\"date\":\"2026-12-01\"}");
+            files["/nosha.json"] = Encoding.UTF8.GetBytes("{\"version\":\"99.0.0\",\"url\":\"" + root + "pkg.zip\"}");
             var http = new HttpListener();
             http.Prefixes.Add(root);
             http.Start();
@@ -59,6 +60,9 @@ namespace War3MapCheck.Tests
 
                 Assert.Equal(1, H.Run(out o, "--update-selftest", root + "bad.json"));
                 Assert.Contains("FAIL SHA256 不一致", o);
+
+                Assert.Equal(1, H.Run(out o, "--update-selftest", root + "nosha.json"));   // 没给 sha256 的清单校验不了，不能算通过
+                Assert.Contains("FAIL 清单未给 sha256", o);
 
                 Assert.Equal(0, H.Run(out o, "--update-selftest", root + "old.json"));
                 Assert.Contains("(不比当前版本高，正式流程会跳过)", o);

@@ -52,10 +52,11 @@ namespace War3MapCheck.Tests
             finally { File.Delete(Profile(label)); File.Delete(Profile(label + "别名")); }
         }
 
-        static string Http(string url, string body = null)
+        static string Http(string url, string body = null, string origin = null)
         {
             var wc = new WebClient { Encoding = Encoding.UTF8 };
             wc.Proxy = null;
+            if (origin != null) wc.Headers["Origin"] = origin;                    // 浏览器发 POST 时带上页面所在的源
             if (body == null) return wc.DownloadString(url);
             wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
             return wc.UploadString(url, body);
@@ -83,8 +84,11 @@ namespace War3MapCheck.Tests
                 Assert.Contains("\"ok\":false", Http(api, "s=0&op=add&idx=999&rsn=x"));      // 越界的卡片
                 Assert.Contains("\"ok\":false", Http(api, "s=0&op=addkind&kind=" + Uri.EscapeDataString("乱写") + "&rsn=x"));
                 Assert.False(File.Exists(Profile(label)));
+                var denied = Assert.Throws<WebException>(() => Http(api, "s=0&op=add&idx=0&rsn=x", "http://other-site.example"));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)denied.Response).StatusCode);   // 别的网页借浏览器发来的
+                Assert.False(File.Exists(Profile(label)));
 
-                Assert.Contains("\"ok\":true", Http(api, "s=0&op=add&idx=0&rsn=" + Uri.EscapeDataString("页面上勾的")));
+                Assert.Contains("\"ok\":true", Http(api, "s=0&op=add&idx=0&rsn=" + Uri.EscapeDataString("页面上勾的"), page.TrimEnd('/')));
                 byte[] after = File.ReadAllBytes(Profile(label));
                 string r1 = Http(page + "r/0/");
                 Assert.Equal(bars - 1, Regex.Matches(r1, "class=\"exbar\"").Count);
