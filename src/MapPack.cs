@@ -128,6 +128,7 @@ namespace War3MapCheck
                         {
                             notes.Add(nm + " 读取失败: " + why);
                         }
+                        File.Delete(Path.Combine(unp, nm));   // 同名图上次解出的旧文件不能当成这张图的
                         continue;
                     }
                     string dst = Path.Combine(unp, nm.Replace('/', '_'));
@@ -249,7 +250,7 @@ namespace War3MapCheck
                     wtsBlock = i;
                 }
                 if (head.Length > 8
-                    && head[4] == (byte)'W' && head[5] == (byte)'T' && head[6] == (byte)'G' && head[7] == (byte)'!'
+                    && head[0] == (byte)'W' && head[1] == (byte)'T' && head[2] == (byte)'G' && head[3] == (byte)'!'
                     && size > wtgSize)
                 {
                     wtgSize = size;

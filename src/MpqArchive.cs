@@ -260,13 +260,13 @@ namespace War3MapCheck
             var raw = ReadAt(_base + off, (int)rsz);
             if (raw == null) { err = "读块失败"; return null; }
             if (fsz > 512 * 1024 * 1024) { err = "文件过大(" + fsz + ")"; return null; }
-            uint key = name != null ? Hash(name, 3) : 0;
+            uint key = name != null ? Hash(name.Substring(name.LastIndexOfAny(new[] { '\\', '/' }) + 1), 3) : 0;   // 密钥只取不带目录的文件名
             if (name != null && (fl & F_FIXKEY) != 0) key = key + off ^ fsz;
 
             if ((fl & F_SINGLE) != 0)                  // 数据直接连着，不是扇区包
             {
                 if ((fl & F_ENCRYPTED) != 0) raw = DecryptBytes(raw, key);
-                if ((fl & F_COMPRESS) == 0) return Trim(raw, (int)fsz);
+                if ((fl & F_COMPRESS) == 0 || rsz >= fsz) return Trim(raw, (int)fsz);   // 没压小的原样存着，没有掩码字节
                 if (raw.Length < 1) { err = "空块"; return null; }
                 // 扫描模式只取头几百字节用来找模型，别为单个大块申请十几 MB 以上内存（会中断整次扫描）
                 if (maxBytes > 0 && fsz > 16 << 20) { err = "单块过大，跳过扫描"; return null; }
@@ -300,7 +300,7 @@ namespace War3MapCheck
                 var body = new byte[len - 1];
                 Buffer.BlockCopy(sec, 1, body, 0, body.Length);
                 expLen = (int)Math.Min((long)_sectorSize, fsz - ms.Length);
-                var d = Inflate(mask, body, expLen);
+                var d = len < expLen ? Inflate(mask, body, expLen) : sec;   // 没压小的扇区原样存着，没有掩码字节
                 if (d == null) { err = "扇区压缩类型 " + mask + " 不支持"; return null; }
                 ms.Write(d, 0, d.Length);
                 if (maxBytes > 0 && ms.Length >= maxBytes) break;   // 扫描模式：够用就停，别解完整个大文件

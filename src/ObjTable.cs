@@ -171,7 +171,7 @@ namespace War3MapCheck
         // 名字与后缀：缺名字或后缀时沿 _parent 向上（最多 3 层）取父对象的值；
         // 无 Name 时把 EditorSuffix 提成 Name。
         static readonly string[] NAME_FIELDS = new string[] { "Name", "Tip", "Bufftip", "Propernames" };
-        static void ResolveNames(Dictionary<string, ObjEntry> d, int depth)
+        static void ResolveNames(Dictionary<string, ObjEntry> d, int depth, Dictionary<string, ObjEntry> all = null)
         {
             foreach (ObjEntry e in d.Values)
             {
@@ -186,9 +186,10 @@ namespace War3MapCheck
                 if (depth < 3 && e.Parent.Length > 0 && e.Parent != e.Id)
                 {
                     ObjEntry par;
-                    if (d.TryGetValue(e.Parent, out par))
+                    if ((all ?? d).TryGetValue(e.Parent, out par))
                     {
-                        ResolveNames(new Dictionary<string, ObjEntry>(StringComparer.Ordinal) { { par.Id, par } }, depth + 1);
+                        // 只重算父对象一个，但它的父对象仍到整张表里找（多层继承的名字才不会丢）
+                        ResolveNames(new Dictionary<string, ObjEntry>(StringComparer.Ordinal) { { par.Id, par } }, depth + 1, all ?? d);
                         if (nm.Length == 0 && par.Name.Length > 0) { nm = par.Name; e.NameFromBase = true; }
                         if (sfx.Length == 0 && par.Suffix.Length > 0) { sfx = par.Suffix; e.SuffixFromBase = true; }
                     }

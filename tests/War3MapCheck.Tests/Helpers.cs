@@ -189,7 +189,8 @@ namespace War3MapCheck.Tests
             return o;
         }
 
-        public static byte[] Mpq(Dictionary<string, byte[]> files, int hashCount = 16, bool encrypt = false, bool zlib = false)
+        // single：单块存放、标着压缩但没压小，原样存（没有掩码字节）
+        public static byte[] Mpq(Dictionary<string, byte[]> files, int hashCount = 16, bool encrypt = false, bool zlib = false, bool single = false)
         {
             var body = new MemoryStream();
             var blocks = new List<uint[]>();
@@ -197,9 +198,10 @@ namespace War3MapCheck.Tests
             for (int i = 0; i < hash.Length; i++) hash[i] = 0xFFFFFFFF;
             foreach (var kv in files)
             {
-                uint key = MpqArchive.Hash(kv.Key, 3);                  // encrypt：哈希表、块表和文件都加密
+                uint key = MpqArchive.Hash(kv.Key.Substring(kv.Key.LastIndexOf('\\') + 1), 3);   // encrypt：哈希表、块表和文件都加密；密钥取不带目录的文件名
                 byte[] data = zlib ? Sectors(kv.Value, encrypt, key) : encrypt ? EncryptBytes(kv.Value, key) : kv.Value;
-                blocks.Add(new uint[] { (uint)(32 + body.Length), (uint)data.Length, (uint)kv.Value.Length, 0x80000000u | (zlib ? 0x200u : 0u) | (encrypt ? 0x10000u : 0u) });
+                blocks.Add(new uint[] { (uint)(32 + body.Length), (uint)data.Length, (uint)kv.Value.Length,
+                    0x80000000u | (zlib || single ? 0x200u : 0u) | (encrypt ? 0x10000u : 0u) | (single ? 0x01000000u : 0u) });
                 body.Write(data, 0, data.Length);
                 uint idx = MpqArchive.Hash(kv.Key, 0) & (uint)(hashCount - 1);
                 while (hash[idx * 4 + 3] != 0xFFFFFFFF) idx = (idx + 1) & (uint)(hashCount - 1);
@@ -219,18 +221,21 @@ namespace War3MapCheck.Tests
             return ((MemoryStream)w.BaseStream).ToArray();
         }
 
-        // 扇区包：偏移表 + 每个 4096 字节扇区各自 zlib（掩码 0x02）；加密时偏移表用 key-1、第 i 扇区用 key+i
+        // 扇区包：偏移表 + 每个 4096 字节扇区各自 zlib（掩码 0x02），压不小的扇区原样存；加密时偏移表用 key-1、第 i 扇区用 key+i
         static byte[] Sectors(byte[] data, bool encrypt, uint key)
         {
             int n = (data.Length + 4095) / 4096;
             var secs = new List<byte[]>();
             for (int i = 0; i < n; i++)
             {
+                int len = Math.Min(4096, data.Length - i * 4096);
                 var ms = new MemoryStream();
                 ms.WriteByte(2); ms.WriteByte(0x78); ms.WriteByte(0x9C);
-                using (var ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, i * 4096, Math.Min(4096, data.Length - i * 4096));
+                using (var ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, i * 4096, len);
                 ms.Write(new byte[4], 0, 4);                      // adler32 位置（读取方不校验）
-                secs.Add(encrypt ? EncryptBytes(ms.ToArray(), key + (uint)i) : ms.ToArray());
+                byte[] sec = ms.ToArray();
+                if (sec.Length >= len) { sec = new byte[len]; Buffer.BlockCopy(data, i * 4096, sec, 0, len); }
+                secs.Add(encrypt ? EncryptBytes(sec, key + (uint)i) : sec);
             }
             var o = new BinaryWriter(new MemoryStream());
             var offs = new uint[n + 1];

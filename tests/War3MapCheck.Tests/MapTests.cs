@@ -129,6 +129,9 @@ namespace War3MapCheck.Tests
             files["war3map.wtg"] = PairWtg();
             files["war3map.wts"] = Encoding.UTF8.GetBytes("STRING 1\n// 单位名\n{\n火焰步兵\n}\n\nSTRING 2\n{\n第一行\n第二行\n}\n");
             files["war3map.w3u"] = H.W3u(new[] { "h000", "hfoo", "TRIGSTR_001" }, new[] { "h001", "h000", null }, new[] { "h002", "hpea", null });
+            var noise = new byte[5000];                                  // 压不小：扇区原样存；带目录的名字
+            new Random(7).NextBytes(noise);
+            files["ui\\noise.bin"] = noise;
             return files;
         }
 
@@ -161,15 +164,27 @@ namespace War3MapCheck.Tests
         [Fact]
         public void MapPackage_EncryptedTablesFilesAndZlibSectors()
         {
-            string map = WriteMap(H.TempDir(), true, true);
-            using (MpqArchive mpq = MpqArchive.Open(map))
-            {
-                Assert.True(mpq.HashEncrypted && mpq.BlockEncrypted);
-                string err;
-                foreach (var kv in MapFiles()) Assert.Equal(kv.Value, mpq.Read(kv.Key, out err));   // 加密扇区长度不是 4 的倍数，尾巴也要原样读回
-                Assert.NotNull(mpq.Read("War3Map.W3U", out err));           // 名字不分大小写
-                Assert.Null(mpq.Read("war3map.w3a", out err));
-            }
+            string map = WriteMap(H.TempDir(), true, true), single = Path.Combine(H.TempDir(), "单块.w3x");
+            File.WriteAllBytes(single, H.Mpq(MapFiles(), 16, true, false, true));
+            foreach (string p in new[] { map, single })
+                using (MpqArchive mpq = MpqArchive.Open(p))
+                {
+                    Assert.True(mpq.HashEncrypted && mpq.BlockEncrypted);
+                    string err;
+                    foreach (var kv in MapFiles()) Assert.Equal(kv.Value, mpq.Read(kv.Key, out err));   // 加密扇区长度不是 4 的倍数，尾巴也要原样读回
+                    Assert.NotNull(mpq.Read("War3Map.W3U", out err));           // 名字不分大小写
+                    Assert.Null(mpq.Read("war3map.w3a", out err));
+                }
+
+            var renamed = MapFiles();                                         // 触发器表改了名：按开头的 WTG! 认回来
+            renamed["x\\t.dat"] = renamed["war3map.wtg"];
+            renamed.Remove("war3map.wtg");
+            string rmap = Path.Combine(H.TempDir(), "改名.w3x");
+            File.WriteAllBytes(rmap, H.Mpq(renamed));
+            MapPackResult rr = MapPack.Import(rmap, H.TempDir(), true);
+            Assert.Contains("war3map.wtg 被改名，已按内容识别并提取", rr.Notes);
+            Assert.Equal(PairWtg(), File.ReadAllBytes(rr.WtgPath));
+
             MapPackResult r = MapPack.Import(map, H.TempDir(), true);
             Assert.True(r.Ok, r.Error);
             Assert.Equal("火焰步兵", r.Obj.Unit["h000"].Name);                // TRIGSTR_001 → wts
@@ -198,7 +213,8 @@ namespace War3MapCheck.Tests
             Directory.CreateDirectory(Path.Combine(proj, "map"));
             Directory.CreateDirectory(Path.Combine(proj, "table"));
             File.WriteAllText(Path.Combine(proj, "map", "war3map.j"), WeScript);
-            File.WriteAllText(Path.Combine(proj, "table", "unit.ini"), "[h000]\n_parent = \"hfoo\"\n-- 名字\nName = \"寒冰步兵\"\n");
+            File.WriteAllText(Path.Combine(proj, "table", "unit.ini"), "[h000]\n_parent = \"hfoo\"\n-- 名字\nName = \"寒冰步兵\"\n" +
+                "[h001]\n_parent = \"h000\"\n[h002]\n_parent = \"h001\"\n");
             File.WriteAllBytes(Path.Combine(dir, "冰封.w3x"), Encoding.ASCII.GetBytes("HM3W\0\0\0\0W2L\0"));
             string o;
             Assert.Equal(0, H.Run(out o, Path.Combine(dir, "冰封.w3x"), "--noopen", "--nopause", "--out", outDir));
@@ -207,6 +223,7 @@ namespace War3MapCheck.Tests
             Assert.Contains("h000「寒冰步兵」", html);
             Assert.Contains("没读到 war3map.wtg：触发器侧过滤没生效", html);
             Assert.StartsWith("冰封_", Path.GetFileName(Directory.GetFiles(outDir, "*.html")[0]));
+            Assert.Equal("寒冰步兵", ObjTable.LoadFromNear(Path.Combine(proj, "map", "war3map.j")).NameOf("h002"));   // 名字隔两层继承
         }
     }
 }
