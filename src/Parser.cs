@@ -96,7 +96,7 @@ namespace War3MapCheck {
                         for(int k=bi+1;k<f.Body.Count && depth>0;k++){
                             if(RX.LoopLine.IsMatch(f.Body[k])) depth++;
                             else if(RX.EndLoop.IsMatch(f.Body[k])) depth--;
-                            else if(RX.ExitWhen.IsMatch(f.Body[k])) hasExit=true;
+                            else if(depth==1 && RX.ExitWhen.IsMatch(f.Body[k])) hasExit=true;   // 内层 loop 的 exitwhen 只跳出内层
                         }
                         if(!hasExit && f.BadLoopLine<0) f.BadLoopLine=f.Start+1+bi;
                     }
@@ -195,12 +195,14 @@ namespace War3MapCheck {
 
         public static bool ReachHas(Model m,string start,string countKey,int depth){
             if(start==null||start.Length==0) return false;
-            var seen=new HashSet<string>(StringComparer.Ordinal);
+            var seen=new Dictionary<string,int>(StringComparer.Ordinal);   // 函数 → 到过时剩的深度
             return ReachHasRec(m,start,countKey,depth,seen);
         }
 
-        static bool ReachHasRec(Model m,string n,string k,int d,HashSet<string> seen){
-            if(d<0 || !seen.Add(n)) return false;
+        static bool ReachHasRec(Model m,string n,string k,int d,Dictionary<string,int> seen){
+            int had;
+            if(d<0 || seen.TryGetValue(n,out had) && had>=d) return false;   // 先从长路径到过、剩的深度不够时，短路径还要再走一遍
+            seen[n]=d;
             FuncInfo f;
             if(!m.ByName.TryGetValue(n,out f)) return false;
             if(f.C.ContainsKey(k) && f.C[k]>0) return true;

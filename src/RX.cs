@@ -73,7 +73,7 @@ namespace War3MapCheck {
         public static readonly Regex DivZero = C(@"[\/]\s*0(?:\.0+)?(?=\s*[\)\],]|$)|\bmod\s+0(?:\.0+)?(?=\s*[\)\],]|$)|ModuloInteger\([^,]+,\s*0\s*\)");
         public static readonly Regex ForGroupCb = C(@"ForGroup(?:BJ)?\(\s*[^,]+,\s*function\s+([A-Za-z0-9_]+)");
         public static readonly Regex GetLocalPlayer = C(@"GetLocalPlayer\s*\(\s*\)");
-        public static readonly Regex IfHead = C(@"^\s*if\s*\(");
+        public static readonly Regex IfHead = C(@"^\s*if\b");
         public static readonly Regex ElseIfHead = C(@"^\s*elseif\b");
         public static readonly Regex ElseHead = C(@"^\s*else\s*$");
         public static readonly Regex EndIfHead = C(@"^\s*endif\s*$");

@@ -218,6 +218,7 @@ namespace War3MapCheck
             // 第一遍：单位 ID 由哪些触发器创建、每个触发器引用的对象 ID、一次性 / 自开 / 死亡 BOSS 标志
             var unitCreators = new Dictionary<string, List<string>>(StringComparer.Ordinal);
             var codesOfTrig = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+            var removedKinds = new HashSet<string>(StringComparer.Ordinal);   // 全图哪个触发器里有过清理的对象类型
             foreach (var t in trigs)
             {
                 var cre = new Dictionary<string, List<Cre>>(StringComparer.Ordinal);
@@ -226,6 +227,7 @@ namespace War3MapCheck
                 TriggerBridge.Section sec = SectionOf(br, t);
                 CUR_VAR = sec != null && sec.Var.Length > 0 ? sec.Var : "";
                 Collect(t.Roots, "", cre, des, all, "");
+                foreach (var kv in des) if (kv.Value > 0) removedKinds.Add(kv.Key);
                 List<Cre> units;
                 if (cre.TryGetValue("单位", out units))
                 {
@@ -297,9 +299,6 @@ namespace War3MapCheck
                         }
                     }
 
-                    if (pairs >= PAIR_CAP) { skipped++; continue; }
-                    pairs++;
-
                     bool selfClose = all.Contains("!selfclose") && !all.Contains("!selfopen");
                     string ev = EventText(t);
                     bool isUnit = kd.Name == "单位";
@@ -307,6 +306,8 @@ namespace War3MapCheck
                               || ev.Contains("使用技能") || ev.Contains("PlayerUnitEventSpell") || ev.Contains("SpellEffect")
                               || ev.Contains("SpellCast") || ev.Contains("SpellChannel") || ev.Contains("SpellFinish") || ev.Contains("SpellEndcast");
                     if (isUnit && spell) continue;     // 技能召唤的单位不报
+                    if (pairs >= PAIR_CAP) { skipped++; continue; }
+                    pairs++;
 
                     bool elsewhere = false;
                     string otherCode = "";
@@ -558,7 +559,7 @@ namespace War3MapCheck
             int multi = 0;
             foreach (var kv in growth)
             {
-                if (kv.Value.Count < 2 || multi >= 10) continue;
+                if (kv.Value.Count < 2 || multi >= 10 || removedKinds.Contains(kv.Value[0][1])) continue;
                 string objName = obj != null ? obj.NameOf(kv.Key) : "";
                 bool design = true;
                 foreach (string[] row in kv.Value)
@@ -789,7 +790,7 @@ namespace War3MapCheck
         // ================================================================
         // 逐分支「创建 / 清理」净账：
         //   · 「若/则/否则」的各支相互排斥 → 只计最大一支
-        //   · 分支里的 if/else 再递归
+        //   · 分支里的 if/else 再递归；同一列表里前后并列的几个 if 各自都会跑 → 相加
         // ================================================================
         private static Dictionary<string, int> NetOfList(List<WtgEcaList> lists)
         {
@@ -800,7 +801,7 @@ namespace War3MapCheck
                 foreach (WtgEca e in l.Items)
                 {
                     Dictionary<string, int> sub = NetOfEca(e);
-                    if (IsIfLike(e)) MergeMax(ifMax, sub);
+                    if (IsIfLike(e)) MergeSum(ifMax, sub);
                     else MergeSum(net, sub);
                 }
                 MergeSum(net, ifMax);

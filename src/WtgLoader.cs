@@ -480,6 +480,19 @@ namespace War3MapCheck
                              Dictionary<string, string> state, int depth)
         {
             if (depth > 60) return;
+            // 给局部变量赋值：记进当前列表的赋值状态（if 分支、其余复合节点与顶层动作列表都一样）
+            if (e.Name == FN_SETLOCAL && e.Args.Count >= 3)
+            {
+                string name = ArgStr(e.Args[1]).Trim();
+                object val = e.Args[2];
+                WtgEca ve = val as WtgEca;
+                if (ve == null) state[name] = "=" + ArgStr(val);
+                else if (ve.Name == FN_GETLOCAL && ve.Args.Count > 0)
+                    state[name] = "@" + ArgStr(ve.Args[0]).Trim();
+                else state[name] = "?";
+            }
+            if (e.Name == FN_SETARRAY && e.Args.Count >= 3)
+                state[ArgStr(e.Args[1]).Trim()] = "?";
             if (e.Name == FN_RUN)
             {
                 WtgCallSite site = new WtgCallSite();
@@ -556,23 +569,7 @@ namespace War3MapCheck
             {
                 Dictionary<string, string> sub = new Dictionary<string, string>(state);
                 foreach (WtgEca c in L.Items)
-                {
-                    if (c.Name == FN_SETLOCAL && c.Args.Count >= 3)
-                    {
-                        string name = ArgStr(c.Args[1]).Trim();
-                        object val = c.Args[2];
-                        WtgEca ve = val as WtgEca;
-                        if (ve == null) sub[name] = "=" + ArgStr(val);
-                        else if (ve.Name == FN_GETLOCAL && ve.Args.Count > 0)
-                            sub[name] = "@" + ArgStr(ve.Args[0]).Trim();
-                        else sub[name] = "?";
-                        WalkCall(c, t, gates, sub, depth + 1);
-                        continue;
-                    }
-                    if (c.Name == FN_SETARRAY && c.Args.Count >= 3)
-                        sub[ArgStr(c.Args[1]).Trim()] = "?";
                     WalkCall(c, t, gates, sub, depth + 1);
-                }
             }
         }
         static string FirstVar(string v)

@@ -110,6 +110,51 @@ namespace War3MapCheck.Tests
             Assert.Equal("创建的坐标点用完后调用 RemoveLocation 释放（触发器只跑一次，不会累积）", f.Advice);
         }
 
+        static List<Finding> Rules(params H.Trig[] trigs)
+        {
+            string wtg = Path.Combine(H.TempDir(), "war3map.wtg");
+            File.WriteAllBytes(wtg, H.Wtg(trigs));
+            Model m = H.Parse(WeScript);
+            m.Wtg = WtgLoader.Load(wtg);
+            Assert.True(m.Wtg.Ok, m.Wtg.Error);
+            m.Bridge = TriggerBridge.Build(m.L, m.Wtg);
+            var F = new List<Finding>();
+            TriggerRules.Run(m, F);
+            return F;
+        }
+
+        static H.Eca If(H.Eca cond, params H.Eca[] then) { return H.Act("IfThenElseMultiple").In(0, cond).In(1, then); }
+        static H.Eca LocalIs(string name, string v) { return H.Cond("OperatorCompareInteger", H.Call("YDWEGetAnyTypeLocalVariable", name), "OperatorEqual", v); }
+        static H.Eca SetLocal(string name, string v) { return H.Act("YDWESetAnyTypeLocalVariable", "integer", name, v); }
+
+        [Fact]
+        public void PairRules_AddSiblingIfsAndSeeRemovalsInOtherTriggers()
+        {
+            H.Eca death = H.Ev("TriggerRegisterAnyUnitEventBJ", "EVENT_PLAYER_UNIT_DEATH");
+            H.Eca drop = H.Act("CreateItemLoc", "phea", "udg_P");
+            var two = new H.Trig { Name = "甲", Roots = new[] { death, If(LocalIs("n", "1"), drop), If(LocalIs("k", "2"), drop) } };
+            var one = new H.Trig { Name = "乙", Roots = new[] { death, drop } };
+            List<Finding> F = Rules(two, one);
+            Assert.Contains(F, f => f.Title == "创建 2 处物品 / 清理 0 处（按互斥分支取最大后仍净余 2）");   // 并列的两个 if 都会跑
+            Assert.Contains(F, f => f.Title == "对象 ID phea 多处创建、从不删除（疑似持续增长）");
+
+            var remove = new H.Trig { Name = "丙", Roots = new[] { death, H.Act("RemoveItem", "udg_I") } };
+            Assert.DoesNotContain(Rules(two, one, remove), f => f.Title.StartsWith("对象 ID phea"));      // 别的触发器里有删除
+        }
+
+        [Fact]
+        public void CycleGate_SettledByAssignmentInTheBranchNoLongerApplies()
+        {
+            // A 把 n = 2 传给 B；B 在分支里先把 n 设成 1，再在「n == 1」下运行 A → 真的成环
+            var a = new H.Trig { Name = "A", Roots = new[] { H.Ev("TriggerRegisterAnyUnitEventBJ", "EVENT_PLAYER_UNIT_DEATH"),
+                H.Act("YDWEExecuteTriggerMultiple", "gg_trg_B", "tirggerexecute_notcondition").In(0, SetLocal("n", "2")) } };
+            var b = new H.Trig { Name = "B", Roots = new[] { H.Ev("TriggerRegisterAnyUnitEventBJ", "EVENT_PLAYER_UNIT_DEATH"),
+                If(LocalIs("x", "5"), SetLocal("n", "1"), If(LocalIs("n", "1"), H.Act("YDWEExecuteTriggerMultiple", "gg_trg_A", "tirggerexecute_notcondition"))) } };
+            List<Finding> F = Rules(a, b);
+            Assert.Contains(F, f => f.Title == "单一路径循环调用（2 环节）：A → B → A");
+            Assert.DoesNotContain(F, f => f.Title.StartsWith("参数对不上的调用环"));
+        }
+
         [Fact]
         public void UnknownEcaName_FailsWtgButJAnalysisGoesOn()
         {
