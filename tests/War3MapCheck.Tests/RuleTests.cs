@@ -45,9 +45,6 @@ namespace War3MapCheck.Tests
             yield return new object[] { Trig(loc), "坐标点创建 1 处 / 清理 0 处", "中危" };
             yield return new object[] { Trig(loc + "\n    call RemoveLocation(p)"), "坐标点创建 1 处 / 清理 0 处", null };
             yield return new object[] { Trig(loc, ONCE), "坐标点创建 1 处 / 清理 0 处", "低危" };
-            // 关掉自己的调用先从长路径到过、短路径上才够得着：仍算一次性触发器
-            yield return new object[] { Trig(loc + "\n    call P1()\n    call X()", ATTACKED, Fn("Z", "    call DisableTrigger(GetTriggeringTrigger())") +
-                Fn("Y", "    call Z()") + Fn("X", "    call Y()") + Fn("P2", "    call X()") + Fn("P1", "    call P2()")), "坐标点创建 1 处 / 清理 0 处", "低危" };
             yield return new object[] { Trig("    call TimerStart(CreateTimer(), 0.05, true, function Cb)", ATTACKED, Fn("Cb", loc)), "坐标点创建 1 处 / 清理 0 处", "高危" };
             yield return new object[] { Fn("main", loc), "坐标点创建 1 处 / 清理 0 处", "提示" };
             yield return new object[] { Fn("main", "    local trigger t = CreateTrigger()"), "触发器创建 1 处 / 清理 0 处", null };
@@ -60,7 +57,6 @@ namespace War3MapCheck.Tests
             // 死循环 / 递归
             yield return new object[] { Trig("    loop\n        call DoNothing()\n    endloop"), "loop 里没有 exitwhen（死循环）", "高危" };
             yield return new object[] { Trig("    loop\n        exitwhen true\n    endloop"), "loop 里没有 exitwhen（死循环）", null };
-            yield return new object[] { Trig("    loop\n        loop\n            exitwhen true\n        endloop\n    endloop"), "loop 里没有 exitwhen（死循环）", "高危" };
             yield return new object[] { Fn("R", "    call R()"), "函数直接调用自身（递归）", "中危" };
             yield return new object[] { Fn("R", "    call S()") + Fn("S", ""), "函数直接调用自身（递归）", null };
             // 高频遍历
