@@ -833,10 +833,11 @@ namespace War3MapCheck
             }
             catch
             {
-                outDir = Path.GetDirectoryName(pack != null && !pack.Kept ? pack.MapPath : path);   // 临时解包目录分析完就删，不能存那里
+                bool byMap = pack != null && !pack.Kept;      // 临时解包目录分析完就删，不能存那里
+                outDir = Path.GetDirectoryName(byMap ? pack.MapPath : path);
                 outPath = Path.Combine(outDir, label + "_" + stamp + ".html");
                 File.WriteAllText(outPath, html, new UTF8Encoding(true));
-                Console.WriteLine("(检测结果文件夹不可写，已改存到" + (pack != null && !pack.Kept ? "地图" : "脚本") + "同目录)");
+                Console.WriteLine("(检测结果文件夹不可写，已改存到" + (byMap ? "地图" : "脚本") + "同目录)");
             }
 
             Console.WriteLine();

@@ -790,22 +790,14 @@ namespace War3MapCheck
         // ================================================================
         // 逐分支「创建 / 清理」净账：
         //   · 「若/则/否则」的各支相互排斥 → 只计最大一支
-        //   · 分支里的 if/else 再递归；同一列表里前后并列的几个 if 各自都会跑 → 相加
+        //   · 分支里的 if/else 再递归；同一列表里的动作（含前后并列的几个 if）各自都会跑 → 相加
         // ================================================================
         private static Dictionary<string, int> NetOfList(List<WtgEcaList> lists)
         {
             var net = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (WtgEcaList l in lists)
-            {
-                var ifMax = new Dictionary<string, int>(StringComparer.Ordinal);
                 foreach (WtgEca e in l.Items)
-                {
-                    Dictionary<string, int> sub = NetOfEca(e);
-                    if (IsIfLike(e)) MergeSum(ifMax, sub);
-                    else MergeSum(net, sub);
-                }
-                MergeSum(net, ifMax);
-            }
+                    MergeSum(net, NetOfEca(e));
             return net;
         }
 

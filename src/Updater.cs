@@ -237,14 +237,11 @@ namespace War3MapCheck
                     Fail("更新清单没给 sha256，无法校验更新包，已取消更新。");
                     return false;
                 }
-                if (info.Sha256.Length > 0)
+                string got = Sha256OfFile(zip);
+                if (!String.Equals(got, info.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
-                    string got = Sha256OfFile(zip);
-                    if (!String.Equals(got, info.Sha256, StringComparison.OrdinalIgnoreCase))
-                    {
-                        Fail("更新包校验失败（SHA256 不一致），已取消更新。\n期望 " + info.Sha256 + "\n实际 " + got);
-                        return false;
-                    }
+                    Fail("更新包校验失败（SHA256 不一致），已取消更新。\n期望 " + info.Sha256 + "\n实际 " + got);
+                    return false;
                 }
 
                 string x = Path.Combine(tmp, "x");
