@@ -9,7 +9,7 @@ namespace War3MapCheck {
             var lines=m.L;
             FuncInfo cur=null;
             for(int i=0;i<lines.Length;i++){
-                var raw=lines[i]; var t=raw;
+                var t=lines[i];
                 var fs=RX.FuncStart.Match(t);
                 if(fs.Success){
                     cur=new FuncInfo(); cur.Name=fs.Groups[1].Value; cur.Start=i+1;
@@ -18,7 +18,6 @@ namespace War3MapCheck {
                 if(cur!=null && RX.EndFunc.IsMatch(t)){ cur.End=i+1; cur=null; continue; }
                 if(cur!=null){ cur.Body.Add(t); }
             }
-            TriggerInfo curTrig=null;
             for(int i=0;i<lines.Length;i++){
                 var t=lines[i];
                 var aa=RX.AddAction.Match(t);
@@ -81,9 +80,9 @@ namespace War3MapCheck {
                     if(tm.Success){
                         f.TimerChildren.Add(tm.Groups[4].Value);
                         double per=0; double.TryParse(tm.Groups[2].Value,NumberStyles.Float,CultureInfo.InvariantCulture,out per);
-                        string timerVar=tm.Groups[4].Value;
+                        string callback=tm.Groups[4].Value;
                         if(tm.Groups[3].Value=="true" && per>0){
-                            if(!m.TimerPeriod.ContainsKey(timerVar) || per<m.TimerPeriod[timerVar]) m.TimerPeriod[timerVar]=per;
+                            if(!m.TimerPeriod.ContainsKey(callback) || per<m.TimerPeriod[callback]) m.TimerPeriod[callback]=per;
                         }
                         f.C["timerStartPeriodic"]=(f.C.ContainsKey("timerStartPeriodic")?f.C["timerStartPeriodic"]:0)+(tm.Groups[3].Value=="true"?1:0);
                     }
@@ -108,20 +107,20 @@ namespace War3MapCheck {
                 foreach(var tv in f.ExecTriggers){ TriggerInfo tr; if(m.Triggers.TryGetValue(tv,out tr) && tr.ActionFunc.Length>0) AddParent(m,tr.ActionFunc,f.Name); }
             }
             foreach(var tr in m.Triggers.Values){
-                bool rep=false; string relM="";
+                bool rep=false; string matched="";
                 foreach(var e in tr.Events){
-                    if(System.Text.RegularExpressions.Regex.IsMatch(e,"DAMAGED|SPELL_|ATTACK|PICKUP_ITEM|SELL_ITEM|USE_ITEM|TARGETED|SUMMON|DEATH|KILL|ISSUED|CAST|CHAT|TRAIN|RESEARCH|UPGRADE|BUILD|Learn|LEVEL|Pick")){
-                        rep=true; relM=e; break;
+                    if(Regex.IsMatch(e,"DAMAGED|SPELL_|ATTACK|PICKUP_ITEM|SELL_ITEM|USE_ITEM|TARGETED|SUMMON|DEATH|KILL|ISSUED|CAST|CHAT|TRAIN|RESEARCH|UPGRADE|BUILD|Learn|LEVEL|Pick")){
+                        rep=true; matched=e; break;
                     }
                 }
-                if(rep){ tr.Repeatable=true; tr.RepeatReason="事件可反复触发: "+relM; }
+                if(rep){ tr.Repeatable=true; tr.RepeatReason="事件可反复触发: "+matched; }
                 else if(tr.Events.Count>0){
                     foreach(var e in tr.Events){ if(e.StartsWith("每当时间逝去")){ tr.Repeatable=true; tr.RepeatReason="周期事件"; break; } }
                 }
                 if(tr.ActionFunc.Length>0){
-                    bool reach_dis=ReachHas(m,tr.ActionFunc,"disableSelf",4);
-                    bool reach_en=ReachHas(m,tr.ActionFunc,"enableSelf",4);
-                    if(reach_dis && !reach_en){ tr.Repeatable=false; tr.RepeatReason="一次性触发器(DisableTrigger 自身且整条链都不恢复)"; }
+                    bool reachDisable=ReachHas(m,tr.ActionFunc,"disableSelf",4);
+                    bool reachEnable=ReachHas(m,tr.ActionFunc,"enableSelf",4);
+                    if(reachDisable && !reachEnable){ tr.Repeatable=false; tr.RepeatReason="一次性触发器(DisableTrigger 自身且整条链都不恢复)"; }
                 }
             }
             var periodicSeeds=new HashSet<string>(StringComparer.Ordinal);
@@ -169,7 +168,7 @@ namespace War3MapCheck {
         static string DescribeEvent(string line){
             var m=RX.EventConst.Match(line);
             string ev=m.Success?m.Groups[0].Value:"";
-            var pm=System.Text.RegularExpressions.Regex.Match(line,"Player\\(\\s*([^)]*)\\)");
+            var pm=Regex.Match(line,"Player\\(\\s*([^)]*)\\)");
             string ply=pm.Success?pm.Groups[1].Value.Trim():"";
             if(ev.Length>0 && ply.Length>0) return ev+"  (Player "+ply+")";
             if(ev.Length>0) return ev;
@@ -182,8 +181,6 @@ namespace War3MapCheck {
             foreach(var f in seeds) if(res.Add(f)) st.Push(f);
             while(st.Count>0){
                 var f=st.Pop();
-                List<string> ps;
-                m.Parents.TryGetValue(f,out ps);
                 FuncInfo fi;
                 if(!m.ByName.TryGetValue(f,out fi)) continue;
                 foreach(var c in fi.Calls) if(m.ByName.ContainsKey(c) && res.Add(c)) st.Push(c);
