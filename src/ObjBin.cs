@@ -7,7 +7,7 @@ namespace War3MapCheck
 {
     // 只认这些字符串型 valueType：3 / 10 / 11；5 占 1 字节，其余 0..40 占 4 字节
     internal static class ObjBin
-        {
+    {
         private static bool IsStrType(int vt)
         {
             return vt == 3 || vt == 10 || vt == 11;
@@ -73,27 +73,27 @@ namespace War3MapCheck
             try
             {
                 r.I32();                 // 文件头版本，不校验
-                int crs = r.I32();
-                if (crs < 0 || crs > 300000)
+                int origCount = r.I32();
+                if (origCount < 0 || origCount > 300000)
                 {
                     return 0;
                 }
-                for (int i = 0; i < crs; i++)
+                for (int i = 0; i < origCount; i++)
                 {
                     string newId = r.CC();
                     r.CC();              // oldId
-                    int mc = r.I32();
-                    if (mc < 0 || mc > 20000) { return n; }
+                    int modCount = r.I32();
+                    if (modCount < 0 || modCount > 20000) { return n; }
                     string name = "";
-                    for (int j = 0; j < mc; j++)
+                    for (int j = 0; j < modCount; j++)
                     {
-                        var e0 = Mod(r, abLayout);
-                        if (e0 != null && name.Length <= 0)
+                        var field = Mod(r, abLayout);
+                        if (field != null && name.Length <= 0)
                         {
-                            int s0 = e0.IndexOf('\x01');
-                            if (s0 >= 0)
+                            int sep = field.IndexOf('\x01');
+                            if (sep >= 0)
                             {
-                                name = TakeName(e0.Substring(0, s0), e0.Substring(s0 + 1));
+                                name = TakeName(field.Substring(0, sep), field.Substring(sep + 1));
                             }
                         }
                     }
@@ -115,27 +115,27 @@ namespace War3MapCheck
                         n++;
                     }
                 }
-                int keA = r.I32();
-                if (keA < 0 || keA > 300000)
+                int customCount = r.I32();
+                if (customCount < 0 || customCount > 300000)
                 {
                     return n;
                 }
-                for (int i = 0; i < keA; i++)
+                for (int i = 0; i < customCount; i++)
                 {
                     string oldId = r.CC();
                     string newId = r.CC();
-                    int mc = r.I32();
-                    if (mc < 0 || mc > 20000) { return n; }
+                    int modCount = r.I32();
+                    if (modCount < 0 || modCount > 20000) { return n; }
                     string name = "";
-                    for (int j = 0; j < mc; j++)
+                    for (int j = 0; j < modCount; j++)
                     {
-                        var e0 = Mod(r, abLayout);
-                        if (e0 != null && name.Length <= 0)
+                        var field = Mod(r, abLayout);
+                        if (field != null && name.Length <= 0)
                         {
-                            int s0 = e0.IndexOf('\x01');
-                            if (s0 >= 0)
+                            int sep = field.IndexOf('\x01');
+                            if (sep >= 0)
                             {
-                                name = TakeName(e0.Substring(0, s0), e0.Substring(s0 + 1));
+                                name = TakeName(field.Substring(0, sep), field.Substring(sep + 1));
                             }
                         }
                     }
