@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace War3MapCheck
 {
     /// <summary>
-    /// T 侧语义规则：在 G/I 侧“头部计数”之上再往前走一步。
+    /// 触发器侧语义规则：在 J 侧“头部计数”之上再往前走一步。
     ///
     /// 这一步只回答一个问题：一段对象创建有没有可能在游戏过程中重复发生？
     ///     — 重复发生 → 真的会累积（中危）
@@ -956,15 +956,15 @@ namespace War3MapCheck
         private static bool HasBound(string path) { foreach (var k in KW_BOUND) if (path.Contains(k)) return true; return false; }
 
         // ================================================================
-        // 跨侧打语义标签：把 E 侧“对象没删除”与 T 侧“实际触发机制”对上。
+        // 跨侧打语义标签：把 J 侧“对象没删除”与触发器侧“实际触发机制”对上。
         //
-        // 对 E/F 侧给出的每条持久化结论，回答三件事：
+        // 对 J 侧给出的每条持久化结论，回答三件事：
         //  1) 所在触发器是否“一次性”（会自己关闭 或 只会被建一次）
         //  2) 所在触发器的分类是否属于“设计玩法/掉落/剧情/界面”→ 不报
         //  3) 命中的对象类型与意图是否对得上
         // 然后微调 severity / advice，并在证据里写清推理依据。
         // ================================================================
-        public static void CrossFilter(Model m, System.Collections.Generic.List<Finding> F)
+        public static void CrossFilter(Model m, List<Finding> F)
         {
             if (m.Wtg == null || !m.Wtg.Ok || m.Bridge == null) return;
             int n = 0;
@@ -977,35 +977,35 @@ namespace War3MapCheck
                 string kind = FindingKind(f);
 
                 string tname = TrigName(trig);               // 用触发器「名称」做判定依据（判定表按名称记录）
-                bool oneShot;   bool oneS = ONESHOT.TryGetValue(tname, out oneShot)  && oneShot;
-                bool selfOp;    bool selfO= SELFOPEN.TryGetValue(tname, out selfOp)&& selfOp;
+                bool oneShot;   ONESHOT.TryGetValue(tname, out oneShot);
+                bool selfOpen;  SELFOPEN.TryGetValue(tname, out selfOpen);
                 int callers = CallersOf(m, trig);
                 string note = "";
 
                 if (f.Title.IndexOf("特效", StringComparison.Ordinal) >= 0)
                     Console.WriteLine("  [调试] 「" + f.Title.Substring(0, Math.Min(28, f.Title.Length)) + "」→ 触发器「"
-                        + trig.Name + "」 oneShot=" + oneS + " selfOpen=" + selfO + " callers=" + callers + " kind=" + kind);
+                        + trig.Name + "」 oneShot=" + oneShot + " selfOpen=" + selfOpen + " callers=" + callers + " kind=" + kind);
 
-                bool deathBoss; bool dbatt = DEATHBOSS.TryGetValue(trig.Name, out deathBoss)&& deathBoss;
+                bool deathBoss; DEATHBOSS.TryGetValue(trig.Name, out deathBoss);
                 bool oneShotFinal = false;
-                if (dbatt && callers < 3)
+                if (deathBoss && callers < 3)
                 {
                     note = "触发器「" + trig.Name + "」是「任意单位事件 + 条件锁死单位类型」的剧情/结算法："
                          + "只会在「那一种」单位（各章 BOSS / 剧情单位）出场时跑，出场次数有限 → 不是可反复累积的泄漏";
                     oneShotFinal = true;
                 }
-                else if (oneS && callers < 3)
+                else if (oneShot && callers < 3)
                 { note = "触发器「" + trig.Name + "」跑完会关闭自己、不会重新打开自己，也没有被其他触发器频繁调用 → 只执行一次，不会累积"; oneShotFinal = true; }
                 else
                 {
                     if (kind == "特效")
                     {
-                        f.Evidence += "\n[语义过滤] 该触发器" + (selfO ? "里有「开启触发」" : "不会自我关闭")
+                        f.Evidence += "\n[语义过滤] 该触发器" + (selfOpen ? "里有「开启触发」" : "不会自我关闭")
                             + "，可以被反复激活" + (callers>0 ? "（还被 " + callers + " 个触发器调用）" : "")
                             + " → 特效创建后不销毁需要重点核查，未降级。";
                         continue;
                     }
-                    if (oneS && callers >= 3)
+                    if (oneShot && callers >= 3)
                     {
                         f.Evidence += "\n[语义过滤] 触发器虽然会自我关闭，但它被 "
                             + callers + " 个触发器调用，可能被反复激活 → 未降级。";
@@ -1041,7 +1041,7 @@ namespace War3MapCheck
 
         // 当配对结论因上限没全列出时，在报告里加一条汇总，
         // 让“达到上限”变成显式信息，而不是悄悄少一部分。
-        private static void AddPairCapNote(System.Collections.Generic.List<Finding> F, int skipped)
+        private static void AddPairCapNote(List<Finding> F, int skipped)
         {
             if (skipped <= 0) return;
             var f = new Finding();
