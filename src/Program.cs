@@ -49,12 +49,11 @@ namespace War3MapCheck
             Console.WriteLine("=========================================");
             Console.WriteLine("  War3Map 脚本检查器 v" + Updater.CurrentVersion + "  (卡顿 / 崩图 / 泄露)");
             Console.WriteLine("=========================================");
-            bool noPause = false;
             string target = null;
             for (int i = 0; i < args.Length; i++)
             {
                 string a = args[i];
-                if (a == "--nopause" || a == "-q") noPause = true;
+                if (a == "--nopause" || a == "-q") _noPause = true;
                 else if (a == "--qa") _qa = true;
                 else if (a == "--交互自测" || a == "--selftest") _selfTest = true;
                 else if (a == "--noopen") _noOpen = true;
@@ -78,7 +77,6 @@ namespace War3MapCheck
                 else if (a == "--keep") _keep = true;
                 else if (target == null) target = a;
             }
-            _noPause = noPause;
             if (_webOn) _web = true;
             else if (_webOff) _web = false;
             else _web = !_noOpen;
@@ -167,8 +165,6 @@ namespace War3MapCheck
             Pause();
             return 0;
         }
-
-        public static string LabelOf(string path) { return Label(path); }
 
         /// <summary>报告目录：--out 优先，其次程序目录下「输出目录.txt」里写的路径，都没有就用「检测结果」。</summary>
         public static string ResolveOutDir()
@@ -591,7 +587,7 @@ namespace War3MapCheck
                 St(RuleLines(File.Exists(pf) ? File.ReadAllText(pf, Encoding.UTF8) : "") == 0, "被拒后档案没被改动", "");
             }
 
-            int s1before = Sum4(url1), l1before = LeakCards(url0);
+            int s1before = Sum4(url1), l0before = LeakCards(url0);
             string title1 = FirstTitle(url1);
             string rAdd = HttpPost(root0 + "api/exempt", "s=1&op=add&idx=0&rsn=" + Uri.EscapeDataString("自测理由"));
             St(rAdd.IndexOf("\"ok\":true") >= 0 && rAdd.IndexOf(title1) >= 0, "add 命中 B 报告第 0 条", rAdd);
@@ -664,7 +660,7 @@ namespace War3MapCheck
             int n3 = 0;
             foreach (string id in ExIds(url0c)) if (HttpPost(root0 + "api/exempt", "s=0&op=del&exid=" + id).IndexOf("\"ok\":true") >= 0) n3++;
             string url0d = HttpGet(root0 + "r/0/");
-            St(n3 > 0 && Cnt(url0d, "累积热点榜") >= 1 && LeakCards(url0d) == l1before && Sum4(url0d) == Sum4(url0), "A 报告取消豁免后热点榜/卡片数全恢复", "回滚 " + n3 + " 条，泄漏卡片 " + l1before + " → " + LeakCards(url0d));
+            St(n3 > 0 && Cnt(url0d, "累积热点榜") >= 1 && LeakCards(url0d) == l0before && Sum4(url0d) == Sum4(url0), "A 报告取消豁免后热点榜/卡片数全恢复", "回滚 " + n3 + " 条，泄漏卡片 " + l0before + " → " + LeakCards(url0d));
             St(SameBytes(ReadBytes(pf), EMPTY), "多轮增删后档案仍与初始字节一致", "现在 " + ReadBytes(pf).Length + " 字节 / 原 " + EMPTY.Length + " 字节");
 
             try { if (File.Exists(pf)) File.Delete(pf); } catch { }
@@ -808,7 +804,7 @@ namespace War3MapCheck
                 if (f.Severity == "高危" || f.Severity == "中危")
                     Console.WriteLine("  [" + f.Severity + "][" + f.Category + "] " + f.Title + "  | 触发器: " + (f.TriggerKey.Length > 0 ? f.TriggerKey : "(未定位)") + (f.Line > 0 ? "  | 行 " + f.Line : ""));
 
-            string label = (pack != null && pack.Label.Length > 0) ? pack.Label : Label(path);
+            string label = (pack != null && pack.Label.Length > 0) ? pack.Label : LabelOf(path);
             WebSession sess = null;
             if (_web && WebUi.Port > 0)
             {
@@ -852,79 +848,78 @@ namespace War3MapCheck
             // 交互：把重渲染与豁免增删的回调挂到会话上，报告页上的勾选经本机服务调到这里
             if (sess != null)
             {
-                WebSession ss = sess; Model mm = m; string srcPath = path; List<Finding> allF2 = allF; string lbl = label; string reportPath = outPath;
-                ss.Render = () =>
+                sess.Render = () =>
                 {
-                    List<Finding> f2 = new List<Finding>(allF2);
+                    List<Finding> f2 = new List<Finding>(allF);
                     string prof; int cnt; List<string> ids;
-                    List<Finding> ex = Exempt.Apply(mm, srcPath, _exempt, f2, out prof, out cnt, out ids);
-                    if (prof.Length == 0) prof = Exempt.MatchProfile(srcPath, _exempt);
+                    List<Finding> ex = Exempt.Apply(m, path, _exempt, f2, out prof, out cnt, out ids);
+                    if (prof.Length == 0) prof = Exempt.MatchProfile(path, _exempt);
                     Reporter.Exempted = ex;
                     Reporter.ExemptIds = ids;
                     Reporter.ExemptProfile = prof;
                     Reporter.ExemptKinds = Exempt.KindsOfProfile(prof);
-                    Reporter.ServeUrl = WebUi.ApiUrl; Reporter.SessionIndex = ss.Index;
-                    Reporter.ExemptTarget = prof.Length > 0 ? prof : lbl;
-                    Analyzer.CheckHotspots(mm, f2);
+                    Reporter.ServeUrl = WebUi.ApiUrl; Reporter.SessionIndex = sess.Index;
+                    Reporter.ExemptTarget = prof.Length > 0 ? prof : label;
+                    Analyzer.CheckHotspots(m, f2);
                     SortFindings(f2);
-                    string html2 = Reporter.Html(mm, f2);
-                    ss.Cards = new List<Finding>(Reporter.LastOrder);
-                    ss.ProfileName = prof.Length > 0 ? prof : lbl;
-                    try { File.WriteAllText(reportPath, html2, new UTF8Encoding(true)); } catch { }
+                    string html2 = Reporter.Html(m, f2);
+                    sess.Cards = new List<Finding>(Reporter.LastOrder);
+                    sess.ProfileName = prof.Length > 0 ? prof : label;
+                    try { File.WriteAllText(outPath, html2, new UTF8Encoding(true)); } catch { }
                     return html2;
                 };
-                ss.AddExempt = (cardIdx, reason) =>
+                sess.AddExempt = (cardIdx, reason) =>
                 {
                     if (_exempt == "!none") return WebUi.Fail("本次用了 --无豁免（关掉了档案），页面上改不了");
-                    if (cardIdx < 0 || cardIdx >= ss.Cards.Count) return WebUi.Fail("找不到这条结论（页面可能过期了），刷新一下再试");
-                    Finding f = ss.Cards[cardIdx];
+                    if (cardIdx < 0 || cardIdx >= sess.Cards.Count) return WebUi.Fail("找不到这条结论（页面可能过期了），刷新一下再试");
+                    Finding f = sess.Cards[cardIdx];
                     if (!Exempt.CanExempt(f))
                         return WebUi.Fail("「累积热点榜」是按其它结论实时算出来的汇总项，豁免它没意义（重渲染又回来）——请直接豁免榜上列出的那几条结论");
-                    string prof = Exempt.MatchProfile(srcPath, _exempt);
-                    if (prof.Length == 0) prof = Exempt.EnsureProfile(srcPath, lbl);
+                    string prof = Exempt.MatchProfile(path, _exempt);
+                    if (prof.Length == 0) prof = Exempt.EnsureProfile(path, label);
                     if (prof.Length == 0) return WebUi.Fail("确定不了豁免档案名（地图路径里没有可用作档案名的片段）");
-                    string id = Exempt.UiIdOf(mm, f);
-                    string line = Exempt.BuildLine(mm, f, reason, id);
+                    string id = Exempt.UiIdOf(m, f);
+                    string line = Exempt.BuildLine(m, f, reason, id);
                     string err;
                     if (!Exempt.AddRule(prof, id, line, out err)) return WebUi.Fail(err);
-                    ss.ProfileName = prof;
-                    ss.Render();                              // 重渲染 + 覆盖磁盘上的报告
+                    sess.ProfileName = prof;
+                    sess.Render();                            // 重渲染 + 覆盖磁盘上的报告
                     return WebUi.Ok("已豁免并写入 豁免\\" + prof + ".txt：「" + f.Title + "」");
                 };
-                ss.DelExempt = (id) =>
+                sess.DelExempt = (id) =>
                 {
-                    string prof = Exempt.MatchProfile(srcPath, _exempt);
-                    if (prof.Length == 0) prof = ss.ProfileName;    // 按地图匹配不到档案时用会话记下的档案名
+                    string prof = Exempt.MatchProfile(path, _exempt);
+                    if (prof.Length == 0) prof = sess.ProfileName;  // 按地图匹配不到档案时用会话记下的档案名
                     string err;
                     if (!Exempt.DelRule(prof, id, out err)) return WebUi.Fail(err);
-                    ss.Render();
+                    sess.Render();
                     return WebUi.Ok("已取消豁免（档案里那一行已删掉）");
                 };
                 // 整类豁免：报告页「通用豁免」折叠框把一类写法整体关掉
-                ss.AddKind = (kind, reason) =>
+                sess.AddKind = (kind, reason) =>
                 {
                     if (_exempt == "!none") return WebUi.Fail("本次用了 --无豁免（关掉了档案），页面上改不了");
                     if (kind.Length == 0 || Array.IndexOf(Exempt.KINDS, kind) < 0) return WebUi.Fail("未知的写法类别：" + kind);
-                    string prof = Exempt.MatchProfile(srcPath, _exempt);
-                    if (prof.Length == 0) prof = Exempt.EnsureProfile(srcPath, lbl);
+                    string prof = Exempt.MatchProfile(path, _exempt);
+                    if (prof.Length == 0) prof = Exempt.EnsureProfile(path, label);
                     if (prof.Length == 0) return WebUi.Fail("确定不了豁免档案名（地图路径里没有可用作档案名的片段）");
                     string id = Exempt.UiIdOfKind(kind), line = Exempt.BuildKindLine(kind, reason);
                     string err;
                     if (!Exempt.AddRule(prof, id, line, out err)) return WebUi.Fail(err);
-                    ss.ProfileName = prof;
-                    ss.Render();
+                    sess.ProfileName = prof;
+                    sess.Render();
                     return WebUi.Ok("已整类豁免「" + kind + "」，写进 豁免\\" + prof + ".txt（这一类以后都不报）");
                 };
-                ss.DelKind = (kind) =>
+                sess.DelKind = (kind) =>
                 {
-                    string prof = Exempt.MatchProfile(srcPath, _exempt);
-                    if (prof.Length == 0) prof = ss.ProfileName;
+                    string prof = Exempt.MatchProfile(path, _exempt);
+                    if (prof.Length == 0) prof = sess.ProfileName;
                     string err;
                     if (!Exempt.DelKind(prof, kind, out err)) return WebUi.Fail(err);
-                    ss.Render();
+                    sess.Render();
                     return WebUi.Ok("已取消整类豁免「" + kind + "」（档案里那一行已删掉）");
                 };
-                Console.WriteLine("报告页互交: " + WebUi.UrlFor(ss) + "\u3000（在页面上勾选「豁免」+ 填理由即可写入本图档案）");
+                Console.WriteLine("报告页互交: " + WebUi.UrlFor(sess) + "\u3000（在页面上勾选「豁免」+ 填理由即可写入本图档案）");
             }
         }
 
@@ -949,7 +944,7 @@ namespace War3MapCheck
         }
 
         /// <summary>取输出文件名用的标签：文件名是 war3map / map 这类「泛名」时取上级目录里第一个真名，避免叫成 war3map_xxx.html。</summary>
-        static string Label(string path)
+        public static string LabelOf(string path)
         {
             string n = Path.GetFileNameWithoutExtension(path);
             if (IsGenericDir(n))
