@@ -13,7 +13,7 @@ using System.Windows.Forms;
 namespace War3MapCheck
 {
     // 自动更新。清单来源：
-    //   CHECK          编译进来的检查清单地址 UpdateUrls，依次尝试
+    //   UpdateUrls     编译进来的检查清单地址，依次尝试
     //   WAR3MAP_UPDATE_URL 环境变量（临时覆盖，排查时用）
     //   update.json version/url/urlAlt/sha256/notes/date
     //
@@ -31,7 +31,7 @@ namespace War3MapCheck
 
     static class Updater
     {
-        // CHECK 编译进来的清单地址，依次尝试，不走代理
+        // 编译进来的清单地址，依次尝试，不走代理
         // （走临时环境里的 WAR3MAP_UPDATE_URL 做本机自测）
         public static readonly string[] UpdateUrls = {
             "https://updates.example/war3map/update.json",
@@ -298,7 +298,7 @@ namespace War3MapCheck
 
         static UpdateInfo Fetch()
         {
-            // 环境变量优先（临时验证）；否则 CHECK 编译进来的清单地址，进程内逐个兜底
+            // 环境变量优先（临时验证）；否则编译进来的清单地址，进程内逐个兜底
             string overrideUrl = Environment.GetEnvironmentVariable("WAR3MAP_UPDATE_URL");
             if (!String.IsNullOrEmpty(overrideUrl)) return FetchFrom(overrideUrl);
             foreach (string u in UpdateUrls)
