@@ -232,7 +232,7 @@ namespace War3MapCheck
                 uint flags;
                 if (mpq.BlockInfo(i, out size, out flags) == false
                     || size < 256 || size > 96L * 1024 * 1024
-                    || (flags & 0x10000u) != 0)
+                    || (flags & MpqArchive.F_ENCRYPTED) != 0)
                 {
                     continue;
                 }
@@ -250,7 +250,7 @@ namespace War3MapCheck
                     wtsBlock = i;
                 }
                 if (head.Length > 8
-                    && head[0] == (byte)'W' && head[1] == (byte)'T' && head[2] == (byte)'G' && head[3] == (byte)'!'
+                    && head[0] == 'W' && head[1] == 'T' && head[2] == 'G' && head[3] == '!'
                     && size > wtgSize)
                 {
                     wtgSize = size;

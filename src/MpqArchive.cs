@@ -22,7 +22,7 @@ namespace War3MapCheck
         public bool BlockEncrypted;
         public static string LastError = "";
 
-        const uint F_EXISTS = 0x80000000, F_COMPRESS = 0x00000200, F_ENCRYPTED = 0x00010000,
+        internal const uint F_EXISTS = 0x80000000, F_COMPRESS = 0x00000200, F_ENCRYPTED = 0x00010000,
                    F_FIXKEY = 0x00020000, F_SINGLE = 0x01000000, FREE = 0xFFFFFFFF;
 
         static uint[] _crypt;

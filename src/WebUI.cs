@@ -73,12 +73,11 @@ namespace War3MapCheck
                 TcpClient c;
                 try { c = l.AcceptTcpClient(); }
                 catch { break; }                    // 监听停止时走到这里
-                TcpClient cc = c;
                 ThreadPool.QueueUserWorkItem(delegate(object o)
                 {
-                    try { Handle(cc); }
+                    try { Handle(c); }
                     catch { /* 单次请求失败不能带崩整个工具 */ }
-                    finally { try { cc.Close(); } catch { } }
+                    finally { try { c.Close(); } catch { } }
                 });
             }
         }
@@ -110,8 +109,7 @@ namespace War3MapCheck
                 if (len > 1048576) return;          // 超过 1 MiB 还没看到头尾分隔，直接断
             }
             byte[] raw = ms.GetBuffer();
-            int bodyStart = headEnd;
-            string head = Encoding.UTF8.GetString(raw, 0, bodyStart);
+            string head = Encoding.UTF8.GetString(raw, 0, headEnd);
             string[] lines = head.Replace("\r\n", "\n").Split('\n');
             string[] first = (lines.Length > 0 ? lines[0] : "").Split(' ');
             if (first.Length < 2) return;
@@ -153,8 +151,8 @@ namespace War3MapCheck
             if (contentLength > 0 && method == "POST")
             {
                 MemoryStream bs = new MemoryStream();
-                int have = (int)ms.Length - bodyStart;
-                if (have > 0) bs.Write(raw, bodyStart, have);
+                int have = (int)ms.Length - headEnd;
+                if (have > 0) bs.Write(raw, headEnd, have);
                 while (bs.Length < contentLength)
                 {
                     int r;

@@ -330,8 +330,8 @@ namespace War3MapCheck
             int n = r.I32();
             if (n > 0)
             {
-                string[] multi = null; string[] mm;
-                if (MULTI.TryGetValue(name, out mm)) multi = mm;
+                string[] multi;
+                MULTI.TryGetValue(name, out multi);
                 e.Children = ReadEcas(n, true, multi);
                 foreach (WtgEcaList l in e.Children) foreach (WtgEca c in l.Items) count += c.Count;
             }
