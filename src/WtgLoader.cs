@@ -282,7 +282,7 @@ namespace War3MapCheck
         }
 
         // ------- 二进制结构 -------
-        class R
+        class Reader
         {
             public byte[] B = new byte[0];
             public int I;
@@ -299,7 +299,7 @@ namespace War3MapCheck
                 string s = Encoding.ASCII.GetString(B, I, 4); I += 4; return s;
             }
         }
-        static R r = new R();
+        static Reader r = new Reader();
 
         // 单个参数：i32 类型 str 值 [i32 是否函数调用 → ECA] [i32 是否数组 → 下标参数]
         static object ReadArg()
@@ -675,7 +675,7 @@ namespace War3MapCheck
                 string err = LoadTriggerData();
                 if (err != null) { f.Error = err; return f; }
                 byte[] b = File.ReadAllBytes(wtgPath);
-                r = new R(); r.B = b; r.I = 0;
+                r = new Reader(); r.B = b; r.I = 0;
                 string magic = r.C4(); int version = r.I32();
                 if (magic != "WTG!" || version != 7) { f.Error = "不是有效的触发器文件（magic=" + magic + " version=" + version + "）"; return f; }
 
